@@ -135,7 +135,7 @@ static class EbbinboxSetup
         // pick the handler.
         var ziel = Path.Combine(Path.GetTempPath(), "Ebbinbox.appinstaller");
         using (var client = new WebClient())
-            client.DownloadFile(UpdateUrl, ziel);
+            client.DownloadFile(Environment.GetEnvironmentVariable("EBBINBOX_UPDATE_URL") ?? UpdateUrl, ziel);
         return ziel;
     }
 }
