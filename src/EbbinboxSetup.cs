@@ -128,8 +128,8 @@ static class EbbinboxSetup
 
     static string Download()
     {
-        // .NET Framework 4.5 does not speak TLS 1.2 or 1.3 unless asked; TLS 1.3 has no name there.
-        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | (SecurityProtocolType)12288;
+        // .NET Framework 4.5 does not speak TLS 1.2 or 1.3 unless asked.
+        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
 
         // Fixed name, so each run overwrites the previous download; the extension lets the shell
         // pick the handler.
